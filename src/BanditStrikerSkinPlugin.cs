@@ -5,10 +5,8 @@ using BepInEx;
 using BepInEx.Logging;
 using MonoMod.RuntimeDetour.HookGen;
 using RoR2;
-using RoR2.ContentManagement;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
-using UnityEngine.Experimental.Rendering;
 using UnityEngine.Rendering;
 
 namespace BanditStrikerSkin
