@@ -8,7 +8,7 @@ using BanditStrikerSkin;
 using RoR2;
 using UnityEngine;
 
-var body = Host.BuildBody(args.Length > 0 ? args : Enumerable.Range(0, 8).Select(i => $"Renderer{i}").ToArray());
+var body = Host.BuildBody(args);
 Host.StartPlugin();
 var language = Host.LoadLanguage();
 BodyCatalog.SetBodyPrefabs(body);
@@ -28,9 +28,14 @@ foreach (var skin in BodyCatalog.skins[(int)BodyCatalog.FindBodyIndex(body)])
 
 public static class Host
 {
-    // Bandit2Body, whose model has a child with a renderer for each name and one default skin
+    // Bandit2Body, whose model has a child with a renderer for each name (eight when none are given)
+    // and one default skin
     public static GameObject BuildBody(params string[] rendererNames)
     {
+        if (rendererNames.Length == 0)
+        {
+            rendererNames = Enumerable.Range(0, 8).Select(i => $"Renderer{i}").ToArray();
+        }
         var model = new GameObject("mdlBandit2");
         foreach (var rendererName in rendererNames)
         {
@@ -48,11 +53,10 @@ public static class Host
     }
 
     // The loader adds the plug-in to an object, and the engine calls its Start
-    public static BanditStrikerSkinPlugin StartPlugin()
+    public static void StartPlugin()
     {
         var plugin = new GameObject("BepInEx").AddComponent<BanditStrikerSkinPlugin>();
         typeof(BanditStrikerSkinPlugin).GetMethod("Start", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(plugin, null);
-        return plugin;
     }
 
     public static Language LoadLanguage()

@@ -48,7 +48,7 @@ public class PluginTests
     [Fact]
     public void SkinIsAppendedToBandit2BodyOnceTheCatalogIsAvailable()
     {
-        var body = Host.BuildBody(Enumerable.Range(0, 8).Select(i => $"Renderer{i}").ToArray());
+        var body = Host.BuildBody();
         var model = body.GetComponent<ModelLocator>().modelTransform.gameObject;
         var controller = model.GetComponent<ModelSkinController>();
         var defaultSkin = controller.skins[0];
