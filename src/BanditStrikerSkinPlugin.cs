@@ -261,7 +261,7 @@ namespace BanditStrikerSkin
                 // skins.
                 BanditStrikerSkinPlugin.InstanceLogger.LogWarning($"Failed to add \"{skinName}\" skin to \"{bodyName}\"");
                 BanditStrikerSkinPlugin.InstanceLogger.LogWarning($"Field causing issue: {e.Message}");
-                BanditStrikerSkinPlugin.InstanceLogger.LogError(e.InnerException);
+                BanditStrikerSkinPlugin.InstanceLogger.LogError(e.InnerException ?? e);
             }
         }
 

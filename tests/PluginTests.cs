@@ -72,10 +72,14 @@ public class PluginTests
         Assert.Empty(skin.projectileGhostReplacements);
     }
 
-    [Fact]
-    public void FailureIsLoggedAndTheGameKeepsItsSkins()
+    // A renderer too few fails inside a named block; a missing body fails outside them all
+    [Theory]
+    [InlineData("Bandit2Body", 5, "Game Object Activations", "System.IndexOutOfRangeException")]
+    [InlineData("OtherBody", 8, "Object reference not set to an instance of an object.", "System.NullReferenceException")]
+    public void FailureIsLoggedAndTheGameKeepsItsSkins(string bodyName, int rendererCount, string field, string exception)
     {
-        var body = Host.BuildBody("a", "b", "c", "d", "e");
+        var body = Host.BuildBody(Enumerable.Range(0, rendererCount).Select(i => $"Renderer{i}").ToArray());
+        body.name = bodyName;
         var skins = body.GetComponent<ModelLocator>().modelTransform.GetComponent<ModelSkinController>().skins;
         Host.StartPlugin();
         var log = new StringWriter();
@@ -94,7 +98,7 @@ public class PluginTests
         Assert.Single(skins);
         var lines = log.ToString().Split(Environment.NewLine);
         Assert.Equal("[Warning:BanditStrikerSkin] Failed to add \"SkinDefinition\" skin to \"Bandit2Body\"", lines[0]);
-        Assert.Equal("[Warning:BanditStrikerSkin] Field causing issue: Game Object Activations", lines[1]);
-        Assert.StartsWith("[Error  :BanditStrikerSkin] System.IndexOutOfRangeException", lines[2]);
+        Assert.Equal($"[Warning:BanditStrikerSkin] Field causing issue: {field}", lines[1]);
+        Assert.StartsWith($"[Error  :BanditStrikerSkin] {exception}", lines[2]);
     }
 }
