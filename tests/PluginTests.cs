@@ -74,11 +74,11 @@ public class PluginTests
 
     // A renderer too few fails inside a named block; a missing body fails outside them all
     [Theory]
-    [InlineData("Bandit2Body", 5, "Game Object Activations", "System.IndexOutOfRangeException")]
-    [InlineData("OtherBody", 8, "Object reference not set to an instance of an object.", "System.NullReferenceException")]
-    public void FailureIsLoggedAndTheGameKeepsItsSkins(string bodyName, int rendererCount, string field, string exception)
+    [InlineData("Bandit2Body", new[] { "a", "b", "c", "d", "e" }, "Game Object Activations", "System.IndexOutOfRangeException")]
+    [InlineData("OtherBody", new string[0], "Object reference not set to an instance of an object.", "System.NullReferenceException")]
+    public void FailureIsLoggedAndTheGameKeepsItsSkins(string bodyName, string[] rendererNames, string field, string exception)
     {
-        var body = Host.BuildBody(Enumerable.Range(0, rendererCount).Select(i => $"Renderer{i}").ToArray());
+        var body = Host.BuildBody(rendererNames);
         body.name = bodyName;
         var skins = body.GetComponent<ModelLocator>().modelTransform.GetComponent<ModelSkinController>().skins;
         Host.StartPlugin();
